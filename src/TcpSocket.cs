@@ -83,7 +83,7 @@ namespace SocketLibs
                 else
                 {
                     //通信受信
-                    var Buf = _Buffer.Take(RecvDatalength);
+                    var Buf = _Buffer.Take(RecvDatalength).ToArray();
 
                     if (ReceiveDataEvent != null)
                         ReceiveDataEvent(Buf);
@@ -95,6 +95,8 @@ namespace SocketLibs
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                // A failed receive, such as a reset by the peer, closes the connection too.
+                Disconnect();
             }
         }
 
@@ -139,6 +141,7 @@ namespace SocketLibs
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                CloseSocket();
             }
         }
 
@@ -147,18 +150,29 @@ namespace SocketLibs
             try
             {
                 _Socket.EndDisconnect(ar);
-                _Socket.Close();
-                // Set to null after Close so GetRemoteIP does not touch a disposed socket. Any
-                // later Send or Receive throws.
-                _Socket = null;
-
-                if (DisconnectEvent != null)
-                    DisconnectEvent();
+                CloseSocket();
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                CloseSocket();
             }
+        }
+
+        /// <summary>
+        /// Closes the socket and raises DisconnectEvent, only once however many paths get here.
+        /// </summary>
+        void CloseSocket()
+        {
+            // Set to null before Close so GetRemoteIP does not touch a disposed socket. Any
+            // later Send or Receive throws.
+            var Socket = Interlocked.Exchange(ref _Socket, null);
+            if (Socket == null)
+                return;
+
+            Socket.Close();
+            if (DisconnectEvent != null)
+                DisconnectEvent();
         }
     }
 }

@@ -112,6 +112,8 @@ namespace SocketLibs
                     UnConnectEvent();
 
                 Console.WriteLine(e.ToString());
+                // StartClient need not wait for a connect that has failed.
+                ConnectDone.Set();
             }
         }
     }

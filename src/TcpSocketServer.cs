@@ -53,8 +53,8 @@ namespace SocketLibs
                 {
                     allDone.Reset();
                     // BeginAccept returns at once; the callback signals allDone so this loop can
-                    // post the next accept. The IsStarting flag is only checked again after a
-                    // client has been accepted.
+                    // post the next accept. The IsStarting flag is checked again once a client has
+                    // been accepted or StopServer has closed the listener.
                     _Listener.BeginAccept(new AsyncCallback(AcceptCallback), _Listener);
                     allDone.WaitOne();
                 }
@@ -79,6 +79,9 @@ namespace SocketLibs
         public void StopServer()
         {
             IsStarting = false;
+            // Closing the listener ends the pending accept, so the listening loop wakes and ends.
+            if (_Listener != null)
+                _Listener.Close();
         }
 
         /// <summary>
@@ -90,13 +93,31 @@ namespace SocketLibs
             // being set up.
             allDone.Set();
 
-            TcpSocket client = new TcpSocket(_Listener.EndAccept(ar));
+            TcpSocket client;
+            try
+            {
+                client = new TcpSocket(_Listener.EndAccept(ar));
+            }
+            catch (Exception e)
+            {
+                // Reached when the accept fails, for example after StopServer closed the listener.
+                Console.WriteLine(e.ToString());
+                return;
+            }
+
             if (ClientAcceptEvent != null)
                 ClientAcceptEvent(client);
 
             // The handler runs before receiving starts, so it can subscribe to ReceiveDataEvent
             // without missing data.
-            Clients.Add(client);
+            // Accept callbacks can run at the same time, so the list is locked.
+            lock (Clients)
+                Clients.Add(client);
+            client.DisconnectEvent += () =>
+            {
+                lock (Clients)
+                    Clients.Remove(client);
+            };
 
             client.Receive();
         }

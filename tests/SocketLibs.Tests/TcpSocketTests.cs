@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -28,7 +29,6 @@ namespace SocketLibs.Tests
 
             public Recorder(TcpSocket Socket)
             {
-                // The data is read lazily from the socket's buffer, so it is copied at once.
                 Socket.ReceiveDataEvent += Data => { lock (_Bytes) _Bytes.AddRange(Data); };
                 Socket.DisconnectEvent += () => Disconnected.Set();
             }
@@ -54,6 +54,7 @@ namespace SocketLibs.Tests
         class Connection
         {
             public readonly int Port = FreePort();
+            public TcpSocketServer Server;
             public TcpSocketClient Client;
             public TcpSocket Accepted;
             public Recorder ServerSide;
@@ -63,7 +64,7 @@ namespace SocketLibs.Tests
             {
                 var AcceptDone = new ManualResetEventSlim(false);
                 var Connected = new ManualResetEventSlim(false);
-                var Server = StartServer(Port);
+                Server = StartServer(Port);
                 // The handler runs before the socket starts receiving, so its recorder misses
                 // nothing.
                 Server.ClientAcceptEvent += Socket =>
@@ -124,6 +125,8 @@ namespace SocketLibs.Tests
         public void MessagesGoBothWaysWholeAndInOrder()
         {
             var Ends = new Connection(Port => new TcpSocketClient(IPAddress.Loopback, Port));
+            IEnumerable<byte> Kept = null;
+            Ends.Accepted.ReceiveDataEvent += Data => Kept = Kept ?? Data;
 
             foreach (var Message in new[] { "first message", "second" })
             {
@@ -133,6 +136,8 @@ namespace SocketLibs.Tests
                 Ends.Accepted.Send(Encoding.UTF8.GetBytes("re: " + Message));
                 Assert.Equal("re: " + Message, Ends.ClientSide.Take(Message.Length + 4));
             }
+            // Data kept by a handler still holds its own message after later ones came.
+            Assert.Equal("first message", Encoding.UTF8.GetString(Kept.ToArray()));
         }
 
         [Fact]
@@ -145,6 +150,22 @@ namespace SocketLibs.Tests
             Assert.True(Ends.ClientSide.Disconnected.Wait(_Wait));
             Assert.Equal("", Ends.Client.GetRemoteIP);
             Assert.True(Ends.ServerSide.Disconnected.Wait(_Wait));
+            // The server drops the closed client from its private list.
+            var Clients = (List<TcpSocket>)typeof(TcpSocketServer)
+                .GetField("Clients", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Ends.Server);
+            Assert.True(SpinWait.SpinUntil(() => { lock (Clients) return Clients.Count == 0; }, _Wait));
+
+            // A peer that resets the connection closes this end too.
+            var Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            var Client = new TcpSocketClient(IPAddress.Loopback, ((IPEndPoint)Listener.LocalEndpoint).Port);
+            var ClientSide = new Recorder(Client);
+            Client.StartClient();
+            using (var Peer = Listener.AcceptSocket())
+                Peer.LingerState = new LingerOption(true, 0);
+            Listener.Stop();
+            Assert.True(ClientSide.Disconnected.Wait(_Wait));
+            Assert.Equal("", Client.GetRemoteIP);
         }
 
         [Fact]
@@ -155,12 +176,15 @@ namespace SocketLibs.Tests
             bool Connected = false;
             Client.UnConnectEvent += () => Failed.Set();
             Client.ConnectSuccessEvent += () => Connected = true;
-
-            // StartClient waits 10 seconds after a refused connect, so it runs on its own thread.
-            new Thread(Client.StartClient) { IsBackground = true }.Start();
+            Client.StartClient();
 
             Assert.True(Failed.Wait(_Wait));
             Assert.False(Connected);
+
+            // Disconnect on the socket that never connected still closes it.
+            var ClientSide = new Recorder(Client);
+            Client.Disconnect();
+            Assert.True(ClientSide.Disconnected.Wait(_Wait));
         }
 
         [Fact]
@@ -204,10 +228,10 @@ namespace SocketLibs.Tests
             Assert.True(SecondThread.Join(_Wait));
             Assert.True(SecondEnded.IsSet);
 
-            // StopServer takes effect when the next client is accepted.
+            // StopServer ends the server and frees its port with no client connecting.
             First.StopServer();
-            new TcpSocketClient(IPAddress.Loopback, Port).StartClient();
             Assert.True(Ended.Wait(_Wait));
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners(), e => e.Port == Port);
         }
     }
 }
