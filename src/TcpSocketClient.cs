@@ -74,9 +74,9 @@ namespace SocketLibs
                     Thread.Sleep(100);
                 }
 
-                // 100000000 ticks of 100 ns each equal 10 seconds. This waits for ConnectCallback
-                // to finish its work after the connect completes.
-                ConnectDone.WaitOne(new TimeSpan(100000000L));
+                // This waits up to 10 seconds for ConnectCallback to finish its work after the
+                // connect completes.
+                ConnectDone.WaitOne(TimeSpan.FromSeconds(10));
                 return;
             }
             catch (Exception e)
